@@ -104,6 +104,21 @@ namespace TelraVik
         void ReadFromBuffer2([In] long pBuffer, int width, int height, int stride, int bpp, ImageBufferFormatEnum bufferFormat, int customData);
     }
 
+    [ComImport]
+    [Guid("6792EB63-44F3-436D-AF22-790727FA15F6")]
+    [CoClass(typeof(ANPREngineClass))]
+    public interface ANPREngine : IANPREngine, _IANPREngineEvents_Event
+    {
+    }
+
+    [ComVisible(false)]
+    [TypeLibType(TypeLibTypeFlags.FHidden)]
+    [ComEventInterface(typeof(_IANPREngineEvents), typeof(_IANPREngineEvents_EventProvider))]
+    public interface _IANPREngineEvents_Event
+    {
+        event _IANPREngineEvents_FrameProcessingCompletedEventHandler FrameProcessingCompleted;
+    }
+
     public enum ImageBufferFormatEnum
     {
         IBF_Unknown = 0,
@@ -192,6 +207,8 @@ namespace TelraVik
         [DispId(31)]
         [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)]
         public virtual extern void ReadFromBuffer2([In] long pBuffer, int width, int height, int stride, int bpp, ImageBufferFormatEnum bufferFormat, int customData);
+
+        public virtual extern event _IANPREngineEvents_FrameProcessingCompletedEventHandler FrameProcessingCompleted;
     }
 
     [ComImport]
@@ -239,6 +256,13 @@ namespace TelraVik
         [DispId(12)]
         [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)]
         void GetXValue(int valueID, [MarshalAs(UnmanagedType.BStr)] ref string value);
+    }
+
+    [ComImport]
+    [Guid("11F82B1C-CBAB-4AB2-9870-7B1EF80321BB")]
+    [CoClass(typeof(LicManagerClass))]
+    public interface LicManager : ILicManager
+    {
     }
 
     public enum LicenseTypeEnum
@@ -404,9 +428,38 @@ namespace TelraVik
 			this.m_ConnectionPointContainer = (System.Runtime.InteropServices.ComTypes.IConnectionPointContainer)connectionPointContainer;
 		}
 
+		~_IANPREngineEvents_EventProvider()
+		{
+			if (!Environment.HasShutdownStarted)
+			{
+				this.Dispose();
+			}
+		}
+
 		public void Dispose()
 		{
-			this.Finalize();
+			bool flag = false;
+			try
+			{
+				System.Threading.Monitor.Enter(this, ref flag);
+				if (this.m_ConnectionPoint != null)
+				{
+					foreach (_IANPREngineEvents_SinkHelper item in this.m_aEventSinkHelpers)
+					{
+						this.m_ConnectionPoint.Unadvise(item.m_dwCookie);
+					}
+					Marshal.ReleaseComObject(this.m_ConnectionPoint);
+					this.m_ConnectionPoint = null;
+					this.m_aEventSinkHelpers = null;
+				}
+			}
+			finally
+			{
+				if (flag)
+				{
+					System.Threading.Monitor.Exit(this);
+				}
+			}
 			GC.SuppressFinalize(this);
 		}
 	}
