@@ -3,6 +3,7 @@
    The engine does no recognition: a frame holds a plate when its scanned pixels have a dark one (below
    64) and a light one (above 192). The licence manager stands for the maker's licence service and always
    refuses. Layouts, GUIDs and vtable slots: ../shared/mono-com.md. */
+#include <ctype.h>
 #include <stddef.h>
 #include <stdint.h>
 #include <stdio.h>
@@ -203,7 +204,7 @@ static unsigned char *pgm(BSTR name, int *w, int *h)
 	if (!f)
 		return NULL;
 	if (fscanf(f, "P5 %d %d %d", w, h, &max) == 3 && max == 255 && *w > 0 && *h > 0 && *w <= 65535 && *h <= 65535 &&
-	    strchr(" \t\r\n", fgetc(f))) {
+	    isspace(fgetc(f))) {
 		pixels = malloc((size_t)*w * *h);
 		if (fread(pixels, 1, (size_t)*w * *h, f) != (size_t)*w * *h)
 			free(pixels), pixels = NULL;
