@@ -329,7 +329,7 @@ static HRESULT set_option(Engine *e, BSTR name, BSTR value)
 
 static HRESULT last_error(Engine *e, BSTR *text)
 {
-	*text = e->error ? bstrdup(e->error) : bstr(NULL, 0);
+	*text = bstrdup(e->error); /* "" before any failure */
 	return S_OK;
 }
 
