@@ -352,10 +352,8 @@ namespace TelraVik
 
 		private void Init()
 		{
-			System.Runtime.InteropServices.ComTypes.IConnectionPoint constract;
-			Guid guid = new Guid(new byte[] { 151, 109, 172, 80, 138, 166, 208, 79, 170, 239, 180, 7, 33, 124, 197, 128 });
-			this.m_ConnectionPointContainer.FindConnectionPoint(ref guid, out constract);
-			this.m_ConnectionPoint = constract;
+			Guid guid = typeof(_IANPREngineEvents).GUID;
+			this.m_ConnectionPointContainer.FindConnectionPoint(ref guid, out this.m_ConnectionPoint);
 			this.m_aEventSinkHelpers = new System.Collections.ArrayList();
 		}
 
