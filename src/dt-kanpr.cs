@@ -361,24 +361,22 @@ namespace TelraVik
 		{
 			add
 			{
-				bool flag = false;
+				bool lockTaken = false;
 				try
 				{
-					System.Threading.Monitor.Enter(this, ref flag);
+					System.Threading.Monitor.Enter(this, ref lockTaken);
 					if (this.m_ConnectionPoint == null)
 					{
 						this.Init();
 					}
-					_IANPREngineEvents_SinkHelper _IANPREngineEventsSinkHelper = new _IANPREngineEvents_SinkHelper();
-					int num = 0;
-					this.m_ConnectionPoint.Advise(_IANPREngineEventsSinkHelper, out num);
-					_IANPREngineEventsSinkHelper.m_dwCookie = num;
-					_IANPREngineEventsSinkHelper.m_FrameProcessingCompletedDelegate = value;
-					this.m_aEventSinkHelpers.Add(_IANPREngineEventsSinkHelper);
+					_IANPREngineEvents_SinkHelper sinkHelper = new _IANPREngineEvents_SinkHelper();
+					this.m_ConnectionPoint.Advise(sinkHelper, out sinkHelper.m_dwCookie);
+					sinkHelper.m_FrameProcessingCompletedDelegate = value;
+					this.m_aEventSinkHelpers.Add(sinkHelper);
 				}
 				finally
 				{
-					if (flag)
+					if (lockTaken)
 					{
 						System.Threading.Monitor.Exit(this);
 					}
@@ -386,20 +384,20 @@ namespace TelraVik
 			}
 			remove
 			{
-				bool flag = false;
+				bool lockTaken = false;
 				try
 				{
-					System.Threading.Monitor.Enter(this, ref flag);
+					System.Threading.Monitor.Enter(this, ref lockTaken);
 					if (this.m_aEventSinkHelpers != null)
 					{
 						int count = this.m_aEventSinkHelpers.Count;
 						for (int i = 0; i < count; i++)
 						{
-							_IANPREngineEvents_SinkHelper item = (_IANPREngineEvents_SinkHelper)this.m_aEventSinkHelpers[i];
-							if (item.m_FrameProcessingCompletedDelegate != null && item.m_FrameProcessingCompletedDelegate.Equals(value))
+							_IANPREngineEvents_SinkHelper sinkHelper = (_IANPREngineEvents_SinkHelper)this.m_aEventSinkHelpers[i];
+							if (sinkHelper.m_FrameProcessingCompletedDelegate != null && sinkHelper.m_FrameProcessingCompletedDelegate.Equals(value))
 							{
 								this.m_aEventSinkHelpers.RemoveAt(i);
-								this.m_ConnectionPoint.Unadvise(item.m_dwCookie);
+								this.m_ConnectionPoint.Unadvise(sinkHelper.m_dwCookie);
 								if (count <= 1)
 								{
 									Marshal.ReleaseComObject(this.m_ConnectionPoint);
@@ -413,7 +411,7 @@ namespace TelraVik
 				}
 				finally
 				{
-					if (flag)
+					if (lockTaken)
 					{
 						System.Threading.Monitor.Exit(this);
 					}
@@ -436,15 +434,15 @@ namespace TelraVik
 
 		public void Dispose()
 		{
-			bool flag = false;
+			bool lockTaken = false;
 			try
 			{
-				System.Threading.Monitor.Enter(this, ref flag);
+				System.Threading.Monitor.Enter(this, ref lockTaken);
 				if (this.m_ConnectionPoint != null)
 				{
-					foreach (_IANPREngineEvents_SinkHelper item in this.m_aEventSinkHelpers)
+					foreach (_IANPREngineEvents_SinkHelper sinkHelper in this.m_aEventSinkHelpers)
 					{
-						this.m_ConnectionPoint.Unadvise(item.m_dwCookie);
+						this.m_ConnectionPoint.Unadvise(sinkHelper.m_dwCookie);
 					}
 					Marshal.ReleaseComObject(this.m_ConnectionPoint);
 					this.m_ConnectionPoint = null;
@@ -453,7 +451,7 @@ namespace TelraVik
 			}
 			finally
 			{
-				if (flag)
+				if (lockTaken)
 				{
 					System.Threading.Monitor.Exit(this);
 				}
